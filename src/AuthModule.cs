@@ -1168,15 +1168,15 @@ public class AuthModule : IAuthModule
 
         try
         {
-            var ext = Path.GetExtension(uri.AbsolutePath).ToLower();
+            var ext = Path.GetExtension(uri.LocalPath).ToLower();
             if (ext == ".webp")
             {
-                byte[] buffer = File.ReadAllBytes(uri.AbsolutePath);
+                byte[] buffer = File.ReadAllBytes(uri.LocalPath);
                 image = _webpDecoder.DecodeFromBytes(buffer, buffer.Length);
             }
             else
             {
-                image = Image.FromFile(uri.AbsolutePath);
+                image = Image.FromFile(uri.LocalPath);
             }
 
             return true;
@@ -1190,8 +1190,7 @@ public class AuthModule : IAuthModule
 
     /// <summary>
     /// Remote WebP is recognised by the response's Content-Type, not by the URL extension. A
-    /// response without a Content-Type header makes ContentType null here and throws, and the
-    /// continuation logs that as a failure.
+    /// response without a Content-Type header is not WebP.
     /// </summary>
     private async Task<Image> GetImageAsync(Uri uri, CancellationToken ct)
     {
@@ -1211,7 +1210,7 @@ public class AuthModule : IAuthModule
 
             response.EnsureSuccessStatusCode();
 
-            if (response.Content.Headers.ContentType.MediaType == "image/webp")
+            if (response.Content.Headers.ContentType?.MediaType == "image/webp")
             {
                 byte[] buffer = await response.Content.ReadAsByteArrayAsync(ct);
                 return _webpDecoder.DecodeFromBytes(buffer, buffer.Length);

@@ -1,0 +1,3 @@
+namespace MelraZo.Auth.Abstractions.Exceptions;
+
+public class NatashaSDKException(string message, Exception innerException) : Exception(message, innerException);
