@@ -121,15 +121,19 @@ public class TrayTests : ModuleTest
     }
 
     [Fact]
-    public async Task CoverAndIconAtPathsWithSpacesAreDrawn()
+    public async Task CoverFilesWebPIncludedAndIconsAtPathsWithSpacesAreDrawn()
     {
+        string webp = Path.Combine(Folder, "my covers", "y.WEBP");
+        Directory.CreateDirectory(Path.GetDirectoryName(webp));
+        File.WriteAllBytes(webp, YellowWebP);
+
         await Module.SetSystrayGamesAsync(
         [
-            new SystrayGame { Id = "a", Name = "A", Cover = CoverFile("my covers/a b.png", Color.Red) },
+            new SystrayGame { Id = "a", Name = "A", Cover = new Uri(webp).AbsoluteUri },
             new SystrayGame { Id = "b", Name = "B", Icon = CoverFile("my icons/i.png", Color.White) }
         ]);
 
-        Assert.Equal(Color.Red.ToArgb(), Pixel(Tray.Items[1]).ToArgb());
+        Assert.Equal(Color.FromArgb(240, 200, 0).ToArgb(), Pixel(Tray.Items[1]).ToArgb());
         Assert.Equal(Color.White.ToArgb(), Pixel(Tray.Items[2]).ToArgb());
     }
 
