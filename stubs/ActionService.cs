@@ -83,7 +83,6 @@ public class SystemTrayItem(string text, string toolTip)
 
     public Guid Id { get; } = Guid.NewGuid();
     public string Text { get; set; } = text;
-    public string ToolTip { get; set; } = toolTip;
     public bool Checked { get; set; }
     public bool IsCheckable { get; set; }
     public SpecialType Type { get; set; }
