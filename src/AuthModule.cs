@@ -1080,6 +1080,8 @@ public class AuthModule : IAuthModule
             {
                 _logger.Warn(ex, "Create DisplayImage failed: " + sysGame.Game.Name);
             }
+
+            icon?.Dispose();
         }
 
         //cover不为空，且是网络资源
@@ -1216,7 +1218,8 @@ public class AuthModule : IAuthModule
                 return _webpDecoder.DecodeFromBytes(buffer, buffer.Length);
             }
 
-            using MemoryStream ms = new();
+            // Not disposed: GDI+ reads the stream for as long as the image lives.
+            MemoryStream ms = new();
 
             await using Stream stream = await response.Content.ReadAsStreamAsync(ct);
             await stream.CopyToAsync(ms, ct);
@@ -1250,7 +1253,7 @@ public class AuthModule : IAuthModule
             backgroundColor = Color.Black;
         }
 
-        Brush brush = new SolidBrush(backgroundColor);
+        using Brush brush = new SolidBrush(backgroundColor);
 
         Bitmap img = null;
         try
