@@ -84,7 +84,7 @@ public class AuthModule : IAuthModule
         _feedbackCfg = feedbackCfg;
         _accountManagerClient = new AccountManagerClient(CortexProjectCode, CortexServiceCode);
         _ixtelinCentral = new IxtelinCentralClient();
-        _ixtelinCentral.ExitApp += _ixtelinCenteral_ExitApp;
+        _ixtelinCentral.ExitApp += _ixtelinCentral_ExitApp;
 
         _httpClient = httpClient;
         _webpDecoder = new SimpleDecoder();
@@ -855,7 +855,7 @@ public class AuthModule : IAuthModule
     /// Either application identifier counts as this app, so an exit request for either one raises
     /// SystrayExitApp.
     /// </summary>
-    private void _ixtelinCenteral_ExitApp(object sender, AppExitEventArgs e)
+    private void _ixtelinCentral_ExitApp(object sender, AppExitEventArgs e)
     {
         if (e.Application == IxtelinApps.MelraZo || e.Application == IxtelinApps.GameBooster3)
         {
