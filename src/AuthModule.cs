@@ -1258,7 +1258,7 @@ public class AuthModule : IAuthModule
         Bitmap img = null;
         try
         {
-            img = new Bitmap(99, 55, System.Drawing.Imaging.PixelFormat.Format32bppPArgb);
+            img = new Bitmap(width, height, System.Drawing.Imaging.PixelFormat.Format32bppPArgb);
 
             using (var g = Graphics.FromImage(img))
             {
